@@ -60,7 +60,7 @@ namespace RemNotification
 
         [PreserveSig()]
         int GetDisplayName(
-            StringBuilder pDisplayName,
+            [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pDisplayName,
             ref int pccDisplayName,
             int displayFlags);
 

@@ -693,6 +693,69 @@ namespace RemNotification
 
         #region RegistryMonitorThread
         /// <summary>
+        /// Watch the keys of m_RegKeyPathArray and send a regkeyChanges response for each change, until Stop().
+        /// </summary>
+        unsafe void RegistryMonitorThread()
+        {
+            ArrayList keyNames = new ArrayList();
+            ArrayList keyHandles = new ArrayList();
+            ArrayList keyEvents = new ArrayList();
+            int iFilter = (int)(REG_NOTIFY_CHANGE_LAST_SET | REG_NOTIFY_CHANGE_NAME | REG_NOTIFY_CHANGE_ATTRIBUTES | REG_NOTIFY_CHANGE_SECURITY);
+
+            foreach (string strKey in m_RegKeyPathArray)
+            {
+                IntPtr hKey;
+                if (RegOpenKey((IntPtr)unchecked((int)HKEY_LOCAL_MACHINE), strKey, out hKey) != IntPtr.Zero)
+                {
+                    LogInformation("Unable to open registry key {0}", strKey);
+                    continue;
+                }
+                IntPtr hEvent = CreateEvent(IntPtr.Zero, false, false, null);
+                RegNotifyChangeKeyValue(hKey, true, iFilter, hEvent, true);
+                keyNames.Add(strKey);
+                keyHandles.Add(hKey);
+                keyEvents.Add(hEvent);
+            }
+
+            IntPtr* handles = stackalloc IntPtr[keyEvents.Count + 1];
+            handles[0] = m_hRegWatchEndSignalEvent;
+            for (int i = 0; i < keyEvents.Count; i++)
+            {
+                handles[i + 1] = (IntPtr)keyEvents[i];
+            }
+
+            while (true)
+            {
+                int iIndex = WaitForMultipleObjects(keyEvents.Count + 1, handles, false, INFINITE) - WAIT_OBJECT_0;
+                if (iIndex <= 0 || iIndex > keyEvents.Count)
+                {
+                    break;
+                }
+                string strKey = (string)keyNames[iIndex - 1];
+                if (!m_RegKeyPathChangeArray.Contains(strKey))
+                {
+                    m_RegKeyPathChangeArray.Add(strKey);
+                }
+                LogInformation("Registry key {0} changed", strKey);
+                try
+                {
+                    SendMessage(WriteEntry(strKey), RESPMSG, _outgoingRespMsgQueue);
+                }
+                catch (Exception ex)
+                {
+                    LogInformation("Exception while sending" + ex.Message);
+                }
+                RegNotifyChangeKeyValue((IntPtr)keyHandles[iIndex - 1], true, iFilter, (IntPtr)keyEvents[iIndex - 1], true);
+            }
+
+            foreach (IntPtr hEvent in keyEvents)
+            {
+                CloseHandle(hEvent);
+            }
+            CloseHandle(m_hRegWatchEndSignalEvent);
+        }
+
+        /// <summary>
         /// Stop the thread by triggering a stop event.
         /// </summary>
         public void Stop()

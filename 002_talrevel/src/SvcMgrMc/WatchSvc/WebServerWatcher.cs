@@ -86,6 +86,83 @@ namespace WebServerFarmWatchSvc
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
         static private extern IntPtr LoadLibrary(string lpFileName);
+
+        /// <summary>
+        /// Watches the keys of m_RegKeyPathArray and sends a regkeyChanges response for each change, until EndRegistryMonitorThread().
+        /// </summary>
+        private unsafe void RegistryMonitorThread()
+        {
+            ArrayList keyNames = new ArrayList();
+            ArrayList keyHandles = new ArrayList();
+            ArrayList keyEvents = new ArrayList();
+            int iFilter = (int)(REG_NOTIFY_CHANGE_LAST_SET | REG_NOTIFY_CHANGE_NAME | REG_NOTIFY_CHANGE_ATTRIBUTES | REG_NOTIFY_CHANGE_SECURITY);
+
+            foreach (string strKey in m_RegKeyPathArray)
+            {
+                IntPtr hKey;
+                if (RegOpenKey((IntPtr)unchecked((int)HKEY_LOCAL_MACHINE), strKey, out hKey) != IntPtr.Zero)
+                {
+                    this.LogInformation("Unable to open registry key {0}", strKey);
+                    continue;
+                }
+                IntPtr hEvent = CreateEvent((IntPtr)0, false, false, null);
+                RegNotifyChangeKeyValue(hKey, true, iFilter, hEvent, true);
+                keyNames.Add(strKey);
+                keyHandles.Add(hKey);
+                keyEvents.Add(hEvent);
+            }
+
+            IntPtr* handles = stackalloc IntPtr[keyEvents.Count + 1];
+            handles[0] = m_hRegWatchEndSignalEvent;
+            for (int i = 0; i < keyEvents.Count; i++)
+            {
+                handles[i + 1] = (IntPtr)keyEvents[i];
+            }
+
+            while (true)
+            {
+                int iIndex = WaitForMultipleObjects(keyEvents.Count + 1, handles, false, INFINITE) - WAIT_OBJECT_0;
+                if (iIndex <= 0 || iIndex > keyEvents.Count)
+                {
+                    break;
+                }
+                string strKey = (string)keyNames[iIndex - 1];
+                if (!m_RegKeyPathChangeArray.Contains(strKey))
+                {
+                    m_RegKeyPathChangeArray.Add(strKey);
+                }
+
+                StringBuilder sb = new StringBuilder();
+                XmlWriter xw = XmlWriter.Create(sb);
+                xw.WriteStartDocument();
+                xw.WriteStartElement("output");
+                xw.WriteStartAttribute("type");
+                xw.WriteValue("regkeyChanges");
+                xw.WriteEndAttribute();
+                xw.WriteStartAttribute("serverName");
+                xw.WriteValue(Environment.MachineName);
+                xw.WriteEndAttribute();
+                xw.WriteStartElement("object");
+                xw.WriteStartAttribute("path");
+                xw.WriteValue(@"HKLM\" + strKey);
+                xw.WriteEndAttribute();
+                xw.WriteEndElement();
+                xw.WriteEndElement();
+                xw.WriteEndDocument();
+                xw.Flush();
+                xw.Close();
+
+                this.LogInformation("Registry key {0} changed", strKey);
+                SendMessage(sb.ToString(), "ResponseMsg", GetConfigVal("RespQueue"));
+                RegNotifyChangeKeyValue((IntPtr)keyHandles[iIndex - 1], true, iFilter, (IntPtr)keyEvents[iIndex - 1], true);
+            }
+
+            foreach (IntPtr hEvent in keyEvents)
+            {
+                CloseHandle(hEvent);
+            }
+            CloseHandle(m_hRegWatchEndSignalEvent);
+        }
         #endregion Registry Keys
 
         public string m_strServerName;

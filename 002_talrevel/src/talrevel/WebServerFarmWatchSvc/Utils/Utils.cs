@@ -94,7 +94,7 @@ namespace WebServerFarmWatchSvc
         [PreserveSig]
         int Finalize();
         [PreserveSig]
-        int GetDisplayName(StringBuilder pDisplayName, ref int pccDisplayName, int displayFlags);
+        int GetDisplayName([MarshalAs(UnmanagedType.LPWStr)] StringBuilder pDisplayName, ref int pccDisplayName, int displayFlags);
         [PreserveSig]
         int Reserved(ref Guid guid, object obj1, object obj2, string string1, Int64 llFlags, IntPtr pvReserved, int cbReserved, out IntPtr ppv);
         [PreserveSig]

@@ -1,0 +1,60 @@
+#!/usr/bin/env bash
+# Stand-in for a web server's Windows/IIS folders: lays out, in the current folder (the service's working
+# folder), the paths that WebServerWatcher and the Web Deploy stand-in compute for windir=C:\windows. On Linux
+# each such path is one name holding backslashes. With a machine name, the same layout goes under the
+# folder of that name (a second, "remote" web server for the Web Deploy stand-in).
+# Usage: stubs/layout.sh [MACHINE]
+set -eu
+here=$PWD
+root=$here
+[ $# -gt 0 ] && root=$here/$1
+sites=$here/sites
+mkdir -p "$root"
+cd "$root"
+config='C:\windows\system32\inetsrv\config'
+mkdir -p "$config/schema" 'C:\windows\system32\inetsrv'
+# the site folders: physicalPath is the same on every machine; a remote machine keeps them under its folder
+mkdir -p "$root$sites/default" "$root$sites/app1"
+[ -f "$root$sites/default/index.html" ] || echo '<html>default</html>' > "$root$sites/default/index.html"
+[ -f "$config/applicationhost.config" ] || cat > "$config/applicationhost.config" <<XML
+<?xml version="1.0" encoding="UTF-8"?>
+<configuration>
+  <system.applicationHost>
+    <applicationPools>
+      <add name="DefaultAppPool" managedRuntimeVersion="v4.0" />
+      <add name="App1Pool" managedRuntimeVersion="v4.0">
+        <processModel identityType="SpecificUser" userName="app1" password="app1secret" />
+      </add>
+    </applicationPools>
+    <sites>
+      <site name="Default Web Site" id="1">
+        <application path="/" applicationPool="DefaultAppPool">
+          <virtualDirectory path="/" physicalPath="$sites/default" />
+        </application>
+      </site>
+      <site name="App1" id="2">
+        <application path="/" applicationPool="App1Pool">
+          <virtualDirectory path="/" physicalPath="$sites/app1" />
+        </application>
+      </site>
+    </sites>
+  </system.applicationHost>
+</configuration>
+XML
+[ -f "$config/schema/IIS_schema.xml" ] || echo '<configSchema><sectionSchema name="system.applicationHost/sites" /></configSchema>' > "$config/schema/IIS_schema.xml"
+# the code loads "<config>\applicationhost.config" and watches the folder "<config>": one file under both names
+ln -sfn "$config/applicationhost.config" "$config"'\applicationhost.config'
+for fw in Framework Framework64; do
+  dir='C:\windows\microsoft.net'/$fw/v4.0.30319/Config
+  mkdir -p "$dir"
+  [ -f "$dir/machine.config" ] || echo '<configuration><appSettings /></configuration>' > "$dir/machine.config"
+  [ -f "$dir/web.config" ] || echo '<configuration><system.web /></configuration>' > "$dir/web.config"
+done
+# the GAC folder is Mono's GAC, so that gacutil -i is seen
+if [ $# -eq 0 ]; then
+  gac=/usr/lib/mono/gac
+  [ -n "${MONO_GAC_PREFIX:-}" ] && gac=${MONO_GAC_PREFIX%%:*}/lib/mono/gac && mkdir -p "$gac"
+  ln -sfn "$gac" 'C:\windows\Assembly'
+else
+  mkdir -p 'C:\windows\Assembly'
+fi
