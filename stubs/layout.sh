@@ -6,16 +6,17 @@
 # Usage: stubs/layout.sh [MACHINE]
 set -eu
 here=$PWD
-root=$here
-[ $# -gt 0 ] && root=$here/$1
+prefix=
+[ $# -gt 0 ] && prefix=$here/$1
+root=${prefix:-$here}
 sites=$here/sites
 mkdir -p "$root"
 cd "$root"
 config='C:\windows\system32\inetsrv\config'
 mkdir -p "$config/schema" 'C:\windows\system32\inetsrv'
 # the site folders: physicalPath is the same on every machine; a remote machine keeps them under its folder
-mkdir -p "$root$sites/default" "$root$sites/app1"
-[ -f "$root$sites/default/index.html" ] || echo '<html>default</html>' > "$root$sites/default/index.html"
+mkdir -p "$prefix$sites/default" "$prefix$sites/app1"
+[ -f "$prefix$sites/default/index.html" ] || echo '<html>default</html>' > "$prefix$sites/default/index.html"
 [ -f "$config/applicationhost.config" ] || cat > "$config/applicationhost.config" <<XML
 <?xml version="1.0" encoding="UTF-8"?>
 <configuration>

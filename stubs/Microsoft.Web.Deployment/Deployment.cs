@@ -241,7 +241,8 @@ namespace Microsoft.Web.Deployment
 
         void Sync(DeploymentObject dest, DeploymentBaseOptions destOptions, DeploymentSyncOptions syncOptions)
         {
-            Dictionary<string, byte[]> source = Read();
+            // the link extensions that either side disables are left out of both
+            Dictionary<string, byte[]> source = new DeploymentObject(m_strProvider, m_strPath, m_Options, destOptions).Read();
             Dictionary<string, byte[]> target = dest.Read();
             foreach (KeyValuePair<string, byte[]> entry in source)
             {
@@ -347,7 +348,7 @@ namespace Microsoft.Web.Deployment
                     break;
                 case "manifest":
                     XmlDocument manifest = new XmlDocument();
-                    manifest.Load(strPath);
+                    using (Stream stream = File.OpenRead(strPath)) manifest.Load(stream);
                     foreach (XmlElement item in manifest.DocumentElement.ChildNodes.OfType<XmlElement>())
                     {
                         string strItemPath = item.GetAttribute("path");
@@ -364,7 +365,7 @@ namespace Microsoft.Web.Deployment
             if (!File.Exists(strFile))
                 return;
             XmlDocument doc = new XmlDocument();
-            doc.Load(strFile);
+            using (Stream stream = File.OpenRead(strFile)) doc.Load(stream);
             XmlElement section = doc.SelectSingleNode(strXPath) as XmlElement;
             if (section != null)
                 foreach (XmlElement child in section.ChildNodes.OfType<XmlElement>())
@@ -376,7 +377,7 @@ namespace Microsoft.Web.Deployment
             if (!File.Exists(strAppHost))
                 return;
             XmlDocument doc = new XmlDocument();
-            doc.Load(strAppHost);
+            using (Stream stream = File.OpenRead(strAppHost)) doc.Load(stream);
             foreach (XmlNode node in doc.SelectNodes("//site//virtualDirectory/@physicalPath"))
                 m_Parts.Add(new DirPart(strPrefix + "content:" + node.Value + "/", OnMachine(strRoot, node.Value)));
         }
@@ -519,7 +520,7 @@ namespace Microsoft.Web.Deployment
             if (File.Exists(m_strFile))
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(m_strFile);
+                using (Stream stream = File.OpenRead(m_strFile)) doc.Load(stream);
                 XmlNode section = doc.SelectSingleNode(m_strXPath);
                 if (section != null)
                     entries[Key] = Encoding.UTF8.GetBytes(section.OuterXml);
@@ -531,7 +532,7 @@ namespace Microsoft.Web.Deployment
         {
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = true;
-            doc.Load(m_strFile);
+            using (Stream stream = File.OpenRead(m_strFile)) doc.Load(stream);
             XmlDocument fragment = new XmlDocument();
             fragment.LoadXml(Encoding.UTF8.GetString(data));
             XmlNode section = doc.SelectSingleNode(m_strXPath);
@@ -547,7 +548,7 @@ namespace Microsoft.Web.Deployment
         {
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = true;
-            doc.Load(m_strFile);
+            using (Stream stream = File.OpenRead(m_strFile)) doc.Load(stream);
             XmlNode section = doc.SelectSingleNode(m_strXPath);
             section.ParentNode.RemoveChild(section);
             doc.Save(m_strFile);

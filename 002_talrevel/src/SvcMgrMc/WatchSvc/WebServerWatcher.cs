@@ -1161,7 +1161,8 @@ namespace WebServerFarmWatchSvc
                 xw.Close();
 
                 strStatusToSend = bCheck ? sb.ToString() : "";
-                SendMessage(strStatusToSend, "ResponseMsg", GetConfigVal("RespQueue"));
+                if (strStatusToSend.Length > 0)
+                    SendMessage(strStatusToSend, "ResponseMsg", GetConfigVal("RespQueue"));
             }
         }
 

@@ -560,6 +560,8 @@ namespace WebServerFarmWatchSvc
 
         protected override void OnStop()
         {
+            foreach (WebServerWatcher objWSWatcher in m_WSTable.Values)
+                objWSWatcher.EndRegistryMonitorThread();
         }
 
         #endregion
