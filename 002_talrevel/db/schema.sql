@@ -92,7 +92,7 @@ declare doc xml := xmlparse(document regexp_replace(replace(xmlblob, '''''', '''
 begin
   delete from servercompare c where c.comparetype = StoreCompare.comparetype and c.sourceserver = StoreCompare.sourceserver and c.destserver = StoreCompare.destserver;
   insert into servercompare select StoreCompare.comparetype, StoreCompare.sourceserver, StoreCompare.destserver,
-    (xpath('@path', o))[1]::text, (xpath('@message', o))[1]::text from unnest(xpath('//object', doc)) o;
+    (xpath('/object/@path', o))[1]::text, (xpath('/object/@message', o))[1]::text from unnest(xpath('//object', doc)) o;
 end $$;
 
 create or replace function spContentCompare(xmlblob text, sourceserver text, destserver text) returns void

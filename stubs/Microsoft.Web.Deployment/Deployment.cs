@@ -493,7 +493,8 @@ namespace Microsoft.Web.Deployment
 
         public override string FullPath(string strKey)
         {
-            return File.Exists(m_strDir) && strKey == Path.GetFileName(m_strDir) ? m_strDir : Path.Combine(m_strDir, strKey);
+            // a dirPath naming a file holds that one file
+            return strKey == Path.GetFileName(m_strDir) && !Directory.Exists(m_strDir) ? m_strDir : Path.Combine(m_strDir, strKey);
         }
     }
 
