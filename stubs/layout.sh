@@ -51,11 +51,12 @@ for fw in Framework Framework64; do
   [ -f "$dir/machine.config" ] || echo '<configuration><appSettings /></configuration>' > "$dir/machine.config"
   [ -f "$dir/web.config" ] || echo '<configuration><system.web /></configuration>' > "$dir/web.config"
 done
-# the GAC folder is Mono's GAC, so that gacutil -i is seen
-if [ $# -eq 0 ]; then
-  gac=/usr/lib/mono/gac
-  [ -n "${MONO_GAC_PREFIX:-}" ] && gac=${MONO_GAC_PREFIX%%:*}/lib/mono/gac && mkdir -p "$gac"
-  ln -sfn "$gac" 'C:\windows\Assembly'
-else
-  mkdir -p 'C:\windows\Assembly'
+# the GAC folder: with MONO_GAC_PREFIX set, it is that prefix's GAC (Mono's watcher does not follow a linked
+# folder, so the GAC links to it), and gacutil -i -root "${MONO_GAC_PREFIX%%:*}/lib" is seen
+mkdir -p 'C:\windows\Assembly'
+if [ $# -eq 0 ] && [ -n "${MONO_GAC_PREFIX:-}" ]; then
+  gac=${MONO_GAC_PREFIX%%:*}/lib/mono/gac
+  mkdir -p "$(dirname "$gac")"
+  [ -L "$gac" ] || rmdir "$gac" 2>/dev/null || true
+  ln -sfn "$root/C:\windows\Assembly" "$gac"
 fi

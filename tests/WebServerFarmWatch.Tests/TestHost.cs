@@ -135,7 +135,7 @@ namespace WebServerFarmWatch.Tests
     }
 
     // a program started under mono, its output collected line by line
-    class MonoProcess : IDisposable
+    public class MonoProcess : IDisposable
     {
         readonly Process m_Process;
         readonly List<string> m_Lines = new List<string>();
