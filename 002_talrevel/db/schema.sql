@@ -32,58 +32,43 @@ language sql as $$
     case when quotesdoubled then replace(xmlblob, '''''', '''') else xmlblob end, '^\s*<\?xml[^>]*\?>', ''))))::text
 $$;
 
-create or replace function AddGACDump(servername text, xmlblob text) returns void language plpgsql as $$
+-- a dump replaces that server's earlier one; changes are appended, each path once
+create or replace function ReplaceDump(tablename text, servername text, paths text[]) returns void language plpgsql as $$
 begin
-  delete from gacdump d where d.servername = AddGACDump.servername;
-  insert into gacdump select AddGACDump.servername, p from OutputPaths(xmlblob, 'path', true) p;
+  execute format('delete from %I where servername = $1', tablename) using servername;
+  execute format('insert into %I select $1, unnest($2)', tablename) using servername, paths;
 end $$;
 
-create or replace function AddDBDump(servername text, xmlblob text) returns void language plpgsql as $$
+create or replace function AppendChanges(tablename text, columnname text, servername text, paths text[]) returns void language plpgsql as $$
 begin
-  delete from dbdump d where d.servername = AddDBDump.servername;
-  insert into dbdump select AddDBDump.servername, p from OutputPaths(xmlblob, 'path', true) p;
+  execute format('insert into %1$I select distinct $1, p from unnest($2) p where not exists (select 1 from %1$I c where c.servername = $1 and c.%2$I = p)',
+    tablename, columnname) using servername, paths;
 end $$;
 
-create or replace function AddCertDump(servername text, xmlblob text) returns void language plpgsql as $$
-begin
-  delete from certdump d where d.servername = AddCertDump.servername;
-  insert into certdump select AddCertDump.servername, p from OutputPaths(xmlblob, 'path', true) p;
-end $$;
+create or replace function AddGACDump(servername text, xmlblob text) returns void
+language sql as $$ select ReplaceDump('gacdump', servername, array(select OutputPaths(xmlblob, 'path', true))) $$;
+create or replace function AddDBDump(servername text, xmlblob text) returns void
+language sql as $$ select ReplaceDump('dbdump', servername, array(select OutputPaths(xmlblob, 'path', true))) $$;
+create or replace function AddCertDump(servername text, xmlblob text) returns void
+language sql as $$ select ReplaceDump('certdump', servername, array(select OutputPaths(xmlblob, 'path', true))) $$;
+create or replace function AddContentDump(servername text, xmlblob text) returns void
+language sql as $$ select ReplaceDump('contentdump', servername, array(select OutputPaths(xmlblob, 'dirPath', false))) $$;
 
-create or replace function AddContentDump(servername text, xmlblob text) returns void language plpgsql as $$
-begin
-  delete from contentdump d where d.servername = AddContentDump.servername;
-  insert into contentdump select AddContentDump.servername, p from OutputPaths(xmlblob, 'dirPath', false) p;
-end $$;
-
-create or replace function AppendGacChanges(servername text, xmlblob text) returns void language sql as $$
-  insert into gacchanges select distinct AppendGacChanges.servername, p from OutputPaths(xmlblob, 'path', true) p
-  where not exists (select 1 from gacchanges c where c.servername = AppendGacChanges.servername and c.fullgacname = p)
-$$;
-
-create or replace function AddDbChanges(servername text, xmlblob text) returns void language sql as $$
-  insert into dbchanges select distinct AddDbChanges.servername, p from OutputPaths(xmlblob, 'path', true) p
-  where not exists (select 1 from dbchanges c where c.servername = AddDbChanges.servername and c.dbname = p)
-$$;
-
-create or replace function AddCertChanges(servername text, xmlblob text) returns void language sql as $$
-  insert into certchanges select distinct AddCertChanges.servername, p from OutputPaths(xmlblob, 'path', true) p
-  where not exists (select 1 from certchanges c where c.servername = AddCertChanges.servername and c.path = p)
-$$;
-
-create or replace function AppendRegKeyChanges(servername text, xmlblob text) returns void language sql as $$
-  insert into regkeychanges select distinct AppendRegKeyChanges.servername, p from OutputPaths(xmlblob, 'path', true) p
-  where not exists (select 1 from regkeychanges c where c.servername = AppendRegKeyChanges.servername and c.path = p)
-$$;
+create or replace function AppendGacChanges(servername text, xmlblob text) returns void
+language sql as $$ select AppendChanges('gacchanges', 'fullgacname', servername, array(select OutputPaths(xmlblob, 'path', true))) $$;
+create or replace function AddDbChanges(servername text, xmlblob text) returns void
+language sql as $$ select AppendChanges('dbchanges', 'dbname', servername, array(select OutputPaths(xmlblob, 'path', true))) $$;
+create or replace function AddCertChanges(servername text, xmlblob text) returns void
+language sql as $$ select AppendChanges('certchanges', 'path', servername, array(select OutputPaths(xmlblob, 'path', true))) $$;
+create or replace function AppendRegKeyChanges(servername text, xmlblob text) returns void
+language sql as $$ select AppendChanges('regkeychanges', 'path', servername, array(select OutputPaths(xmlblob, 'path', true))) $$;
 
 create or replace function DeleteChanges(servername text) returns void language plpgsql as $$
+declare tablename text;
 begin
-  delete from gacchanges c where c.servername = DeleteChanges.servername;
-  delete from dbchanges c where c.servername = DeleteChanges.servername;
-  delete from certchanges c where c.servername = DeleteChanges.servername;
-  delete from regkeychanges c where c.servername = DeleteChanges.servername;
-  delete from ContentChanges c where c.servername = DeleteChanges.servername;
-  delete from configchanges c where c.servername = DeleteChanges.servername;
+  foreach tablename in array array['gacchanges', 'dbchanges', 'certchanges', 'regkeychanges', 'contentchanges', 'configchanges'] loop
+    execute format('delete from %I where servername = $1', tablename) using servername;
+  end loop;
 end $$;
 
 -- a compare's <output type="..."><object path="..." message="ONLY_ON_SOURCE|ONLY_ON_DEST"/></output> replaces the pair's last one

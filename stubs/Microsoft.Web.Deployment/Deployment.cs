@@ -529,11 +529,17 @@ namespace Microsoft.Web.Deployment
             return entries;
         }
 
-        public override void Write(string strKey, byte[] data)
+        XmlDocument Load()
         {
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = true;
             using (Stream stream = File.OpenRead(m_strFile)) doc.Load(stream);
+            return doc;
+        }
+
+        public override void Write(string strKey, byte[] data)
+        {
+            XmlDocument doc = Load();
             XmlDocument fragment = new XmlDocument();
             fragment.LoadXml(Encoding.UTF8.GetString(data));
             XmlNode section = doc.SelectSingleNode(m_strXPath);
@@ -547,9 +553,7 @@ namespace Microsoft.Web.Deployment
 
         public override void Delete(string strKey)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.PreserveWhitespace = true;
-            using (Stream stream = File.OpenRead(m_strFile)) doc.Load(stream);
+            XmlDocument doc = Load();
             XmlNode section = doc.SelectSingleNode(m_strXPath);
             section.ParentNode.RemoveChild(section);
             doc.Save(m_strFile);

@@ -51,6 +51,7 @@ namespace WebServerFarmWatchSvc
         public WebServerFarmWatchSvc()
         {
             ServiceController watchService;
+            InitializeComponent();
 
             try
             {
