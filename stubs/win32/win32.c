@@ -81,10 +81,10 @@ done:
     return result;
 }
 
+/* an event is kept: a registry notification still pending may set it after its handle is closed */
 intptr_t CloseHandle(void *handle)
 {
-    free(handle);
-    return 1;
+    return handle != NULL;
 }
 
 /* ---- advapi32: registry keys as folders of Mono's registry store ---- */
