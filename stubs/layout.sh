@@ -51,6 +51,12 @@ for fw in Framework Framework64; do
   [ -f "$dir/machine.config" ] || echo '<configuration><appSettings /></configuration>' > "$dir/machine.config"
   [ -f "$dir/web.config" ] || echo '<configuration><system.web /></configuration>' > "$dir/web.config"
 done
+# the watcher opens the LocalMachine store "MY", Windows' name for Mono's "My" (Mono's names are case-sensitive)
+if [ $# -eq 0 ] && [ -w /usr/share ]; then
+  mkdir -p /usr/share/.mono/certs/My
+  [ -L /usr/share/.mono/certs/MY ] || rmdir /usr/share/.mono/certs/MY 2>/dev/null || true
+  [ -e /usr/share/.mono/certs/MY ] || ln -s My /usr/share/.mono/certs/MY
+fi
 # the GAC folder: with MONO_GAC_PREFIX set, it is that prefix's GAC (Mono's watcher does not follow a linked
 # folder, so the GAC links to it), and gacutil -i -root "${MONO_GAC_PREFIX%%:*}/lib" is seen
 mkdir -p 'C:\windows\Assembly'

@@ -75,7 +75,7 @@ namespace WebServerFarmWatch.Tests
             using (StartAgent())
             {
                 List<string> before = TestHost.Paths(Ask("CertDump", "cert"));
-                X509Certificate2 cert = NewCertificate();
+                X509Certificate2 cert = TestHost.NewCertificate();
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadWrite);
                 store.Add(cert);
@@ -92,13 +92,6 @@ namespace WebServerFarmWatch.Tests
                     store.Close();
                 }
             }
-        }
-
-        static X509Certificate2 NewCertificate()
-        {
-            string strFolder = TestHost.NewFolder("cert");
-            Assert.Equal(0, TestHost.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=wsfwtest", strFolder));
-            return new X509Certificate2(Path.Combine(strFolder, "cert.pem"));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
@@ -17,6 +18,7 @@ namespace WebServerFarmWatch.Tests
         public readonly string Dir = TestHost.NewFolder("svc");
         public readonly string GacPrefix = TestHost.NewFolder("gac");
         public readonly MonoProcess Service;
+        public readonly X509Certificate2 Certificate = TestHost.NewCertificate();
 
         public ServiceFixture()
         {
@@ -28,6 +30,11 @@ namespace WebServerFarmWatch.Tests
                     layout.Process.WaitForExit();
             }
             Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Inetstp").Close();
+            using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(Certificate);
+            }
             foreach (string strTable in new[] { "TargetServer", "gacdump", "dbdump", "certdump", "contentdump", "gacchanges", "dbchanges", "certchanges",
                 "regkeychanges", "ContentChanges", "configchanges", "servercompare", "configcompare" })
                 TestHost.Execute("delete from " + strTable);
@@ -57,6 +64,11 @@ namespace WebServerFarmWatch.Tests
         public void Dispose()
         {
             Service.Dispose();
+            using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(Certificate);
+            }
         }
     }
 
@@ -89,6 +101,7 @@ namespace WebServerFarmWatch.Tests
         {
             Assert.True(int.Parse(Rows("select count(*) from gacdump where servername = '{0}'")[0]) > 50);
             Assert.Contains("master", Rows("select dbname from dbdump where servername = '{0}'"));
+            Assert.Contains(m_Svc.Certificate.Thumbprint, Rows("select path from certdump where servername = '{0}'"));
             Assert.Contains(Path.Combine(m_Svc.Dir, "sites/default"), Rows("select dirPath from contentdump where servername = '{0}'"));
             Assert.True(File.Exists(Path.Combine(m_Svc.Dir, "share", @"\" + TestHost.Machine + @"\apphostconfigArchiveDir", "applicationhost.config")));
             Assert.True(m_Svc.Service.Printed("Exception in getsnapshot:System.NotImplementedException"), "web2 is watched through WMI, which Mono lacks");

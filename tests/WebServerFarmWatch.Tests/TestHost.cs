@@ -124,6 +124,13 @@ namespace WebServerFarmWatch.Tests
             }
         }
 
+        public static System.Security.Cryptography.X509Certificates.X509Certificate2 NewCertificate()
+        {
+            string strFolder = NewFolder("cert");
+            Assert.Equal(0, Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=wsfwtest", strFolder));
+            return new System.Security.Cryptography.X509Certificates.X509Certificate2(Path.Combine(strFolder, "cert.pem"));
+        }
+
         public static int Run(string strFile, string strArgs, string strDirectory)
         {
             using (Process p = Process.Start(new ProcessStartInfo(strFile, strArgs) { WorkingDirectory = strDirectory, UseShellExecute = false }))
