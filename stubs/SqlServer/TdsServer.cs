@@ -387,44 +387,17 @@ namespace SqlServerStandIn
             return new KeyValuePair<string, object>(strName, Value(type));
         }
 
+        // the code sends only strings: NVARCHAR (NCHAR) and VARCHAR (CHAR) parameters, of any length
         object Value(byte type)
         {
-            switch (type)
-            {
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: // NVARCHAR, NCHAR, VARCHAR, CHAR
-                case 0xA5: case 0xAD: // VARBINARY, BINARY
-                    int nMax = UShort();
-                    if (type != 0xA5 && type != 0xAD)
-                        m_nPos += 5; // collation
-                    byte[] bytes = nMax == 0xFFFF ? Plp() : Short();
-                    if (bytes == null)
-                        return null;
-                    if (type == 0xE7 || type == 0xEF)
-                        return Encoding.Unicode.GetString(bytes);
-                    return type == 0xA5 || type == 0xAD ? (object)bytes : Encoding.UTF8.GetString(bytes);
-                case 0xF1: // XML
-                    if (m_Data[m_nPos++] != 0)
-                    {
-                        Chars(m_Data[m_nPos++]);
-                        Chars(m_Data[m_nPos++]);
-                        Chars(UShort());
-                    }
-                    byte[] xml = Plp();
-                    return xml == null ? null : Encoding.Unicode.GetString(xml);
-                case 0x26: case 0x68: case 0x6D: // INTN, BITN, FLTN
-                    m_nPos++;
-                    byte[] fixedBytes = Bytes(m_Data[m_nPos++]);
-                    if (fixedBytes.Length == 0)
-                        return null;
-                    if (type == 0x68)
-                        return fixedBytes[0] != 0;
-                    if (type == 0x6D)
-                        return fixedBytes.Length == 4 ? (double)BitConverter.ToSingle(fixedBytes, 0) : BitConverter.ToDouble(fixedBytes, 0);
-                    return fixedBytes.Length == 8 ? BitConverter.ToInt64(fixedBytes, 0) : fixedBytes.Length == 4 ? BitConverter.ToInt32(fixedBytes, 0) :
-                        fixedBytes.Length == 2 ? BitConverter.ToInt16(fixedBytes, 0) : (long)fixedBytes[0];
-                default:
-                    throw new NotSupportedException("Parameter type 0x" + type.ToString("X2"));
-            }
+            if (type != 0xE7 && type != 0xEF && type != 0xA7 && type != 0xAF)
+                throw new NotSupportedException("Parameter type 0x" + type.ToString("X2"));
+            int nMax = UShort();
+            m_nPos += 5; // collation
+            byte[] bytes = nMax == 0xFFFF ? Plp() : Short();
+            if (bytes == null)
+                return null;
+            return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.UTF8.GetString(bytes);
         }
 
         byte[] Short()
