@@ -25,12 +25,15 @@ create table if not exists configcompare (sourceservername text not null, destse
 create or replace function GetServers() returns table (ServerName text, UserName text, Password text, DoDBWatch boolean)
 language sql as $$ select ServerName, UserName, Password, DoDBWatch from TargetServer order by ServerName $$;
 
--- the values of one attribute of every <object> of an <output> document; a response's blob comes with each ' doubled
-create or replace function OutputPaths(xmlblob text, attribute text, quotesdoubled boolean) returns setof text
+-- an <output> document; a response's blob comes with each ' doubled
+create or replace function OutputDocument(xmlblob text, quotesdoubled boolean) returns xml
 language sql as $$
-  select unnest(xpath('//object/@' || attribute, xmlparse(document regexp_replace(
-    case when quotesdoubled then replace(xmlblob, '''''', '''') else xmlblob end, '^\s*<\?xml[^>]*\?>', ''))))::text
+  select xmlparse(document regexp_replace(case when quotesdoubled then replace(xmlblob, '''''', '''') else xmlblob end, '^\s*<\?xml[^>]*\?>', ''))
 $$;
+
+-- the values of one attribute of every <object> of an <output> document
+create or replace function OutputPaths(xmlblob text, attribute text, quotesdoubled boolean) returns setof text
+language sql as $$ select unnest(xpath('//object/@' || attribute, OutputDocument(xmlblob, quotesdoubled)))::text $$;
 
 -- a dump replaces that server's earlier one; changes are appended, each path once
 create or replace function ReplaceDump(tablename text, servername text, paths text[]) returns void language plpgsql as $$
@@ -73,7 +76,7 @@ end $$;
 
 -- a compare's <output type="..."><object path="..." message="ONLY_ON_SOURCE|ONLY_ON_DEST"/></output> replaces the pair's last one
 create or replace function StoreCompare(comparetype text, xmlblob text, sourceserver text, destserver text) returns void language plpgsql as $$
-declare doc xml := xmlparse(document regexp_replace(replace(xmlblob, '''''', ''''), '^\s*<\?xml[^>]*\?>', ''));
+declare doc xml := OutputDocument(xmlblob, true);
 begin
   delete from servercompare c where c.comparetype = StoreCompare.comparetype and c.sourceserver = StoreCompare.sourceserver and c.destserver = StoreCompare.destserver;
   insert into servercompare select StoreCompare.comparetype, StoreCompare.sourceserver, StoreCompare.destserver,

@@ -20,7 +20,6 @@
 
 #define WAIT_OBJECT_0 0
 #define WAIT_TIMEOUT 258
-#define WAIT_FAILED 0xFFFFFFFF
 #define INFINITE -1
 #define ERROR_FILE_NOT_FOUND 2
 #define S_OK 0
@@ -52,6 +51,7 @@ int SetEvent(void *handle)
     return 1;
 }
 
+/* waits for any of the events (the code never waits for all) */
 int WaitForMultipleObjects(int count, void **handles, int waitAll, int timeout)
 {
     struct timespec deadline;
@@ -62,19 +62,12 @@ int WaitForMultipleObjects(int count, void **handles, int waitAll, int timeout)
     if (deadline.tv_nsec >= 1000000000) { deadline.tv_sec++; deadline.tv_nsec -= 1000000000; }
     pthread_mutex_lock(&g_lock);
     for (;;) {
-        int all = count > 0;
         for (i = 0; i < count; i++) {
             event_t *ev = handles[i];
-            if (!waitAll && ev->signaled) { if (!ev->manual) ev->signaled = 0; result = WAIT_OBJECT_0 + i; goto done; }
-            all = all && ev->signaled;
-        }
-        if (waitAll && all) {
-            for (i = 0; i < count; i++) if (!((event_t *)handles[i])->manual) ((event_t *)handles[i])->signaled = 0;
-            result = WAIT_OBJECT_0;
-            goto done;
+            if (ev->signaled) { if (!ev->manual) ev->signaled = 0; result = WAIT_OBJECT_0 + i; goto done; }
         }
         if (timeout == INFINITE) pthread_cond_wait(&g_cond, &g_lock);
-        else if (pthread_cond_timedwait(&g_cond, &g_lock, &deadline) != 0) { result = WAIT_TIMEOUT; goto done; }
+        else if (pthread_cond_timedwait(&g_cond, &g_lock, &deadline) != 0) goto done;
     }
 done:
     pthread_mutex_unlock(&g_lock);
