@@ -79,6 +79,8 @@ namespace RemNotification
                          
             if (hr < 0)
                 Marshal.ThrowExceptionForHR(hr);
+            // no assembly matches: fusion returns S_FALSE and no enumerator
+            done = (m_AssemblyEnum == null);
 
         }
         /// <summary>

@@ -46,6 +46,13 @@ namespace RemNotification
     interface IAssemblyCache
     {
         [MethodImpl(MethodImplOptions.PreserveSig)]
+        int UninstallAssembly(
+            int flags,
+            [MarshalAs(UnmanagedType.LPWStr)] string assemblyName,
+            IntPtr pvReserved,
+            out AssemblyCacheUninstallDisposition disposition);
+
+        [MethodImpl(MethodImplOptions.PreserveSig)]
         int QueryAssemblyInfo(
             int flags,
             [MarshalAs(UnmanagedType.LPWStr)] string assemblyName,

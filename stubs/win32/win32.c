@@ -105,6 +105,12 @@ intptr_t RegOpenKey(intptr_t hive, const char *subKey, void **result)
     return 0;
 }
 
+long RegCloseKey(void *hKey)
+{
+    free(hKey);
+    return 0;
+}
+
 typedef struct { int fd; void *event; } notify_t;
 
 static void add_watches(int fd, const char *path, uint32_t mask, int subTree)
@@ -316,6 +322,7 @@ int CreateAssemblyEnum(void **result, void *reserved, asmname_t *filter, int fla
     }
     scan_gac(e, "/usr/lib/mono/gac", filter);
     qsort(e->names, e->count, sizeof(char *), compare_names);
+    if (e->count == 0) { ReleaseEnum(e); *result = NULL; return S_FALSE; } /* as fusion: no match, no enumerator */
     *result = e;
     return S_OK;
 }

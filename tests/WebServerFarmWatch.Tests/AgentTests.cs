@@ -58,6 +58,10 @@ namespace WebServerFarmWatch.Tests
         {
             using (StartAgent())
             {
+                // a request that is not XML is logged and the next one still answered
+                TestHost.Send(Req, "not xml");
+                Assert.Equal(new[] { "" }, TestHost.Paths(Ask("GACINFO", "NoSuchAssembly.dll")));
+
                 XmlDocument info = Ask("GACINFO", "System.Messaging.dll");
                 Assert.Equal("GACINFO", info.DocumentElement.GetAttribute("type"));
                 Assert.Equal(TestHost.Machine, info.DocumentElement.GetAttribute("serverName"));
@@ -129,26 +133,35 @@ namespace WebServerFarmWatch.Tests
 
             using (MonoProcess agent = StartAgent(strDirectory))
             {
-                XmlDocument change = null;
-                for (int i = 0; change == null; i++)
-                {
-                    // a change made before the watch is armed is not reported: change again until one is
-                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(strKey, true))
-                        key.SetValue("Value", i);
-                    try
-                    {
-                        change = TestHost.Receive(Resp, 2);
-                    }
-                    catch (TimeoutException)
-                    {
-                        Assert.True(i < 30, "no regkeyChanges response");
-                    }
-                }
+                XmlDocument change = ChangeUntilReported(strKey);
                 Assert.Equal("regkeyChanges", change.DocumentElement.GetAttribute("type"));
                 Assert.Equal("HKLM" + Path.DirectorySeparatorChar + strKey, TestHost.Paths(change).Single());
 
                 agent.Process.StandardInput.WriteLine();
                 Assert.True(agent.Process.WaitForExit(30000), "the registry monitor thread did not end");
+            }
+
+            // without a manifest, the four IIS keys
+            Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Inetstp").Close();
+            using (StartAgent(TestHost.NewFolder("agent")))
+                Assert.Equal("HKLM" + Path.DirectorySeparatorChar + @"Software\Microsoft\Inetstp", TestHost.Paths(ChangeUntilReported(@"Software\Microsoft\Inetstp")).Single());
+        }
+
+        XmlDocument ChangeUntilReported(string strKey)
+        {
+            for (int i = 0; ; i++)
+            {
+                // a change made before the watch is armed is not reported: change again until one is
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(strKey, true))
+                    key.SetValue("Value", i);
+                try
+                {
+                    return TestHost.Receive(Resp, 2);
+                }
+                catch (TimeoutException)
+                {
+                    Assert.True(i < 30, "no regkeyChanges response");
+                }
             }
         }
     }

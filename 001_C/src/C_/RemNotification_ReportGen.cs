@@ -116,6 +116,9 @@ namespace RemNotification
             IntPtr key, string subKey,
             out IntPtr resultSubKey);
 
+        [DllImport("advapi32.dll")]
+        static extern IntPtr RegCloseKey(IntPtr key);
+
         [DllImport("kernel32.dll")]
         static extern IntPtr CreateEvent(
             IntPtr eventAttributes, bool manualReset,
@@ -173,10 +176,10 @@ namespace RemNotification
             }
             if (m_RegKeyPathArray.Count == 0)
             {
-                  m_RegKeyPathArray.Add("Software\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Uninstall");
-                  m_RegKeyPathArray.Add("Software\\\\Microsoft\\\\IIS Extensions");
-                  m_RegKeyPathArray.Add("Software\\\\Microsoft\\\\Inetmgr");
-                  m_RegKeyPathArray.Add("Software\\\\Microsoft\\\\Inetstp");
+                  m_RegKeyPathArray.Add("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
+                  m_RegKeyPathArray.Add("Software\\Microsoft\\IIS Extensions");
+                  m_RegKeyPathArray.Add("Software\\Microsoft\\Inetmgr");
+                  m_RegKeyPathArray.Add("Software\\Microsoft\\Inetstp");
             }
 
 
@@ -200,7 +203,6 @@ namespace RemNotification
 
             #endregion 
 
-            m_hRegWatchEndSignalEvent = CreateEvent(IntPtr.Zero, false, false, "StopEvent");
 
 
             m_RegMonThread = new Thread(RegistryMonitorThread);
@@ -216,9 +218,16 @@ namespace RemNotification
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.LoadXml(o.ToString());
-            LogInformation("Received request: {0}", o.ToString());
-            ProcessRequests(xmlDoc);
+            try
+            {
+                xmlDoc.LoadXml(o.ToString());
+                LogInformation("Received request: {0}", o.ToString());
+                ProcessRequests(xmlDoc);
+            }
+            catch (Exception ex)
+            {
+                LogInformation("Exception in Processing Message{0}", ex.Message);
+            }
             ReqRecvQueue.BeginReceive();
 
         }
@@ -442,7 +451,7 @@ namespace RemNotification
                     oConnBuilder.InitialCatalog = "master";
                     oConnBuilder.IntegratedSecurity = true;
                     string strDBInfo = oConnBuilder.ConnectionString;
-                    LogInformation("DB Server is " + strDBInfo);
+                    LogInformation("DB Server is {0}", strDBInfo);
                     SqlConnection oConn = new SqlConnection(strDBInfo);
                     SqlCommand oComm = new SqlCommand("select name from sys.databases", oConn);
                     oConn.Open();
@@ -504,7 +513,7 @@ namespace RemNotification
                     oConnBuilder.InitialCatalog = "master";
                     oConnBuilder.IntegratedSecurity = true;
                     string strDBInfo = oConnBuilder.ConnectionString;
-                    LogInformation("DB Server is " + strDBInfo);
+                    LogInformation("DB Server is {0}", strDBInfo);
                     SqlConnection oConn = new SqlConnection(strDBInfo);
                     SqlCommand oComm = new SqlCommand("select name from sys.databases", oConn);
                     oConn.Open();
@@ -543,7 +552,7 @@ namespace RemNotification
             }
             catch (Exception ex)
             {
-                LogInformation( "Exception in Processing Message" + ex.Message);
+                LogInformation( "Exception in Processing Message{0}", ex.Message);
 
             }
 
@@ -558,7 +567,7 @@ namespace RemNotification
                 }
                 catch (Exception ex)
                 {
-                    LogInformation("Exception while sending" + ex.Message + (((ex.InnerException!=null)? ex.InnerException.Message:"")));
+                    LogInformation("Exception while sending{0}{1}", ex.Message, (((ex.InnerException!=null)? ex.InnerException.Message:"")));
                   
                 }
 
@@ -582,8 +591,9 @@ namespace RemNotification
                 p.Start();
                 StreamReader strmOut = p.StandardOutput;
                 StreamReader strmErr = p.StandardError;
+                System.Threading.Tasks.Task<string> errRead = strmErr.ReadToEndAsync();
                 strOut = strmOut.ReadToEnd();
-                strErr = strmErr.ReadToEnd();
+                strErr = errRead.Result;
 
 
             }
@@ -603,7 +613,6 @@ namespace RemNotification
                 string msmqPath = System.Diagnostics.FileVersionInfo.GetVersionInfo(
                     
                     new System.Management.ManagementObject("Win32_Service.Name=\"MSMQ\"").Properties["PathName"].Value.ToString()).ProductVersion;
-                msmqPath = "";
 
                 if (msmqPath.Length == 0)
                     throw new InvalidOperationException("MSMQ not installed");
@@ -743,7 +752,7 @@ namespace RemNotification
                 }
                 catch (Exception ex)
                 {
-                    LogInformation("Exception while sending" + ex.Message);
+                    LogInformation("Exception while sending{0}", ex.Message);
                 }
                 RegNotifyChangeKeyValue((IntPtr)keyHandles[iIndex - 1], true, iFilter, (IntPtr)keyEvents[iIndex - 1], true);
             }
@@ -751,6 +760,10 @@ namespace RemNotification
             foreach (IntPtr hEvent in keyEvents)
             {
                 CloseHandle(hEvent);
+            }
+            foreach (IntPtr hKey in keyHandles)
+            {
+                RegCloseKey(hKey);
             }
             CloseHandle(m_hRegWatchEndSignalEvent);
         }
