@@ -242,7 +242,11 @@ namespace Microsoft.Web.Deployment
         void Sync(DeploymentObject dest, DeploymentBaseOptions destOptions, DeploymentSyncOptions syncOptions)
         {
             // the link extensions that either side disables are left out of both
-            Dictionary<string, byte[]> source = new DeploymentObject(m_strProvider, m_strPath, m_Options, destOptions).Read();
+            DeploymentObject sourceObject = new DeploymentObject(m_strProvider, m_strPath, m_Options, destOptions);
+            // a site the destination lacks: its content goes to the same physicalPath there
+            foreach (Part part in sourceObject.m_Parts.Where(p => p.Prefix.Contains("content:") && !dest.m_Parts.Any(d => d.Prefix == p.Prefix)))
+                dest.m_Parts.Add(new DirPart(part.Prefix, OnMachine(MachineRoot(destOptions.ComputerName), part.Prefix.Substring(part.Prefix.IndexOf("content:") + 8).TrimEnd('/'))));
+            Dictionary<string, byte[]> source = sourceObject.Read();
             Dictionary<string, byte[]> target = dest.Read();
             foreach (KeyValuePair<string, byte[]> entry in source)
             {

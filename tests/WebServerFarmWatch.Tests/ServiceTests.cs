@@ -20,7 +20,11 @@ namespace WebServerFarmWatch.Tests
         public readonly MonoProcess Service;
         public readonly X509Certificate2 Certificate = TestHost.NewCertificate();
 
-        public ServiceFixture()
+        public ServiceFixture() : this(true)
+        {
+        }
+
+        protected ServiceFixture(bool bDoDBWatch)
         {
             TestHost.Queue("wsfwlog");
             Dictionary<string, string> environment = new Dictionary<string, string> { { "windir", @"C:\windows" }, { "MONO_GAC_PREFIX", GacPrefix } };
@@ -29,6 +33,10 @@ namespace WebServerFarmWatch.Tests
                 using (MonoProcess layout = new MonoProcess("bash", Path.Combine(TestHost.Root, "stubs/layout.sh") + " " + strMachine, Dir, environment))
                     layout.Process.WaitForExit();
             }
+            // a third site, in a folder whose name begins with that of the other sites' folder
+            Directory.CreateDirectory(Path.Combine(Dir, "sites1/app"));
+            File.WriteAllText(AppHostConfig(), File.ReadAllText(AppHostConfig()).Replace("</sites>",
+                string.Format(@"<site name=""App2"" id=""3""><application path=""/""><virtualDirectory path=""/"" physicalPath=""{0}/sites1/app"" /></application></site></sites>", Dir)));
             Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Inetstp").Close();
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
             {
@@ -38,7 +46,7 @@ namespace WebServerFarmWatch.Tests
             foreach (string strTable in new[] { "TargetServer", "gacdump", "dbdump", "certdump", "contentdump", "gacchanges", "dbchanges", "certchanges",
                 "regkeychanges", "ContentChanges", "configchanges", "servercompare", "configcompare" })
                 TestHost.Execute("delete from " + strTable);
-            TestHost.Execute(string.Format("insert into TargetServer values ('{0}', '', '', true), ('web2', '', '', false)", TestHost.Machine));
+            TestHost.Execute(string.Format("insert into TargetServer values ('{0}', '', '', {1}), ('web2', '', '', false)", TestHost.Machine, bDoDBWatch));
 
             Service = new MonoProcess("mono-service", string.Format(@"--no-daemon -d:{0} -l:{0}/lock ""{1}""", Dir, TestHost.ServiceExe), Dir, environment);
             Service.WaitForOutput("On Start finished");
@@ -113,6 +121,8 @@ namespace WebServerFarmWatch.Tests
             string strServer = "resp" + m_strId;
             Func<string, string[], string> output = (type, paths) => string.Format(@"<?xml version=""1.0"" encoding=""utf-16""?><output type=""{0}"" serverName=""{1}"">{2}</output>",
                 type, strServer, string.Concat(paths.Select(p => string.Format(@"<object path=""{0}"" />", p.Replace("'", "&apos;")))));
+            // a response that is not XML does not stop the ones after it
+            TestHost.Send("wsfwresp", "not xml", "ResponseMsg");
             TestHost.Send("wsfwresp", output("gacDump", new[] { "A, Version=1.0.0.0", "B, Version=1.0.0.0" }), "ResponseMsg");
             TestHost.Send("wsfwresp", output("gacDump", new[] { "C, Version=1.0.0.0" }), "ResponseMsg");
             TestHost.Send("wsfwresp", output("DBDump", new[] { "O'Neil" }), "ResponseMsg");
@@ -136,9 +146,12 @@ namespace WebServerFarmWatch.Tests
         [Fact]
         public void FileCreatedUnderASiteBecomesAContentChangesRow()
         {
-            string strFile = Path.Combine(m_Svc.Dir, "sites/app1", m_strId + ".txt");
-            File.WriteAllText(strFile, "new");
-            TestHost.WaitFor(() => Rows("select operationtype from ContentChanges where servername = '{0}' and path = '" + strFile + "'").Contains("Add Content"), "the ContentChanges row");
+            foreach (string strSite in new[] { "sites/app1", "sites1/app" })
+            {
+                string strFile = Path.Combine(m_Svc.Dir, strSite, m_strId + ".txt");
+                File.WriteAllText(strFile, "new");
+                TestHost.WaitFor(() => Rows("select operationtype from ContentChanges where servername = '{0}' and path = '" + strFile + "'").Contains("Add Content"), "the ContentChanges row of " + strSite);
+            }
         }
 
         [Fact]
@@ -229,12 +242,15 @@ namespace WebServerFarmWatch.Tests
                     key.SetValue("MajorVersion", i);
                 System.Threading.Thread.Sleep(500);
             }
-            Assert.Contains(@"HKLM\Software\\Microsoft\\Inetstp", Rows("select path from regkeychanges where servername = '{0}'"));
+            Assert.Contains(@"HKLM\Software\Microsoft\Inetstp", Rows("select path from regkeychanges where servername = '{0}'"));
         }
 
         [Fact]
         public void RequestNamingAnUnknownServerIsLoggedAndSkipped()
         {
+            // a request that is not XML is logged, with the braces of its error, and the next one still carried out
+            TestHost.Send("wsfwreq", "<RequestMessage operationType{/>");
+            m_Svc.Service.WaitForOutput("'{' is an unexpected token");
             EditAppHostConfig();
             m_Svc.Request("Get Changes", @"<server sourceServer=""nosuch""><action actionType=""AppPoolConfig""/></server>" + LOCAL + @"><action actionType=""AppPoolConfig""/></server>");
             m_Svc.Service.WaitForOutput("The specified servername nosuch is not valid.");
@@ -257,6 +273,35 @@ namespace WebServerFarmWatch.Tests
                 reader.MoveToContent();
                 Assert.Equal(@"<MSDeploy.gacAssembly><gacAssembly path=""A"" /></MSDeploy.gacAssembly>", reader.ReadOuterXml());
             }
+        }
+    }
+
+    // the same service with the database watch of this machine off
+    public class NoDBWatchFixture : ServiceFixture
+    {
+        public NoDBWatchFixture() : base(false)
+        {
+        }
+    }
+
+    public class NoDBWatchTests : IClassFixture<NoDBWatchFixture>
+    {
+        readonly NoDBWatchFixture m_Svc;
+
+        public NoDBWatchTests(NoDBWatchFixture fixture)
+        {
+            m_Svc = fixture;
+        }
+
+        [Fact]
+        public void GetChangesReportsNoDatabases()
+        {
+            m_Svc.Request("Get Changes", string.Format(@"<server sourceServer=""{0}""/>", TestHost.Machine));
+            m_Svc.Service.WaitForOutput("Finished processing all requests");
+            // responses are stored in turn: once this one is, those the request sent are too
+            TestHost.Send("wsfwresp", @"<output type=""regkeyChanges"" serverName=""after""><object path=""x"" /></output>", "ResponseMsg");
+            TestHost.WaitFor(() => TestHost.Query("select path from regkeychanges where servername = 'after'").Count > 0, "the later response");
+            Assert.Empty(ServiceFixture.Rows("select dbname from dbchanges where servername = '{0}'"));
         }
     }
 }

@@ -215,7 +215,7 @@ namespace WebServerFarmWatchSvc
 				}
 				catch (Exception exc)
 				{
-					LogInformation(sData.m_strSrcServerName, exc);
+					LogInformation("{0}:{1}", sData.m_strSrcServerName, exc);
 				}
 			}
 			return strChangeXml;
@@ -239,7 +239,7 @@ namespace WebServerFarmWatchSvc
 			TraceLevel eventLevel = e.EventLevel;
 			string eventMessage = e.Message;
 
-			LogInformation(eventMessage);
+			LogInformation("{0}", eventMessage);
 		}
 
 		private string DumpProvider(string strProvider, string strPath, string strComputername, string strUserName, string strPassword,string strOutXmlFilePath) 
@@ -277,7 +277,7 @@ namespace WebServerFarmWatchSvc
 			}
 			catch (Exception exc)
 			{
-				LogInformation("Exception trying to get dump provider:"+exc.ToString());
+				LogInformation("Exception trying to get dump provider:{0}", exc);
 			}
 			return strXml;
 		}//DumpProvider
@@ -360,12 +360,14 @@ namespace WebServerFarmWatchSvc
 			}
 			try
 			{
-				cmd.CommandTimeout = 300000;
+				cmd.CommandTimeout = 300; // seconds: 5 minutes
 				cnn.Open();				
 				XmlReader xReader = cmd.ExecuteXmlReader();
 				StringBuilder sb = new StringBuilder();
 
-				while (xReader.Read())
+				// ReadOuterXml moves on to the next top-level node itself
+				xReader.MoveToContent();
+				while (!xReader.EOF)
 				{
 					sb.Append(xReader.ReadOuterXml());
 				}
@@ -430,7 +432,7 @@ namespace WebServerFarmWatchSvc
 			SqlDataReader sdr = null;
 			try
 			{
-				cmd.CommandTimeout = 300000;
+				cmd.CommandTimeout = 300; // seconds: 5 minutes
 				cnn.Open();
 				sdr = cmd.ExecuteReader();
 							

@@ -40,6 +40,10 @@ namespace WebServerFarmWatchSvc
             string subKey,
             out IntPtr resultSubKey);
 
+        [DllImport("advapi32.dll")]
+        static private extern IntPtr RegCloseKey(
+            IntPtr key);
+
         private const int INFINITE = -1;             // Infinite timeout
         private const int WAIT_OBJECT_0 = 0;         // Start of wait object index list
         private const long HKEY_LOCAL_MACHINE = 0x80000002;
@@ -160,6 +164,10 @@ namespace WebServerFarmWatchSvc
             foreach (IntPtr hEvent in keyEvents)
             {
                 CloseHandle(hEvent);
+            }
+            foreach (IntPtr hKey in keyHandles)
+            {
+                RegCloseKey(hKey);
             }
             CloseHandle(m_hRegWatchEndSignalEvent);
         }
@@ -530,12 +538,12 @@ namespace WebServerFarmWatchSvc
             Boolean bMatched = false;
             foreach (string strVal in aL)
             {
-                if (strNewVal.ToUpper().Contains(strVal.ToUpper()))
+                if ((strNewVal.ToUpper() + System.IO.Path.DirectorySeparatorChar).StartsWith(strVal.ToUpper() + System.IO.Path.DirectorySeparatorChar))
                 {
                     bMatched = true;
                     break;
                 }
-                if (strVal.ToUpper().Contains(strNewVal.ToUpper()))
+                if ((strVal.ToUpper() + System.IO.Path.DirectorySeparatorChar).StartsWith(strNewVal.ToUpper() + System.IO.Path.DirectorySeparatorChar))
                 {
                     bMatched = true;
                     strToReplace = strVal;
@@ -619,7 +627,7 @@ namespace WebServerFarmWatchSvc
                 }
                 catch (Exception ex)
                 {
-                    this.LogInformation("Unable to add FSA " + ex.Message);
+                    this.LogInformation("Unable to add FSA {0}", ex.Message);
                 }
             }
 
@@ -674,25 +682,27 @@ namespace WebServerFarmWatchSvc
 
                 this.LogInformation("DB Server is " + strSQLConn);
 
-                SqlConnection SQLConn = new SqlConnection(strSQLConn);
-                SqlCommand SQLCmd = new SqlCommand("select name from sys.databases", SQLConn);
-
-                SQLConn.Open();
-                SqlDataReader dr = SQLCmd.ExecuteReader();
-                while (dr.Read())
+                using (SqlConnection SQLConn = new SqlConnection(strSQLConn))
                 {
-                    xw.WriteStartElement("object");
-                    xw.WriteStartAttribute("objectType");
-                    xw.WriteValue("database");
-                    xw.WriteEndAttribute();
-                    xw.WriteStartAttribute("path");
-                    xw.WriteValue(dr.GetValue(0).ToString());
-                    xw.WriteEndAttribute();
-                    xw.WriteEndElement();
-                    aList.Add(dr.GetValue(0).ToString());
+                    SqlCommand SQLCmd = new SqlCommand("select name from sys.databases", SQLConn);
+
+                    SQLConn.Open();
+                    SqlDataReader dr = SQLCmd.ExecuteReader();
+                    while (dr.Read())
+                    {
+                        xw.WriteStartElement("object");
+                        xw.WriteStartAttribute("objectType");
+                        xw.WriteValue("database");
+                        xw.WriteEndAttribute();
+                        xw.WriteStartAttribute("path");
+                        xw.WriteValue(dr.GetValue(0).ToString());
+                        xw.WriteEndAttribute();
+                        xw.WriteEndElement();
+                        aList.Add(dr.GetValue(0).ToString());
+                    }
+                    dr.Close();
+                    SQLConn.Close();
                 }
-                dr.Close();
-                SQLConn.Close();
                 xw.WriteEndElement();
                 xw.WriteEndDocument();
                 xw.Flush();
@@ -791,7 +801,14 @@ namespace WebServerFarmWatchSvc
             this.EnumerateAllCertificates(ref m_initCertArray);
             if (m_bWatchDB)
             {
-                this.EnumerateAllDB(ref m_initDBArray);
+                try
+                {
+                    this.EnumerateAllDB(ref m_initDBArray);
+                }
+                catch (Exception ex)
+                {
+                    this.LogInformation("Exception while enumerating the databases{0}", ex.Message);
+                }
             }
             if (this.m_bWatchForContentChange == true)
             {
@@ -802,7 +819,7 @@ namespace WebServerFarmWatchSvc
                 }
                 catch (Exception ex)
                 {
-                    this.LogInformation("Exception while getting content" + ex.Message);
+                    this.LogInformation("Exception while getting content{0}", ex.Message);
                 }
             }
 
@@ -812,7 +829,7 @@ namespace WebServerFarmWatchSvc
             m_ConfigWatcher.Created += new System.IO.FileSystemEventHandler(ConfigWatcher_Changed);
             m_ConfigWatcher.Renamed += new System.IO.RenamedEventHandler(ConfigWatcher_Changed);
             m_ConfigWatcher.Deleted += new System.IO.FileSystemEventHandler(ConfigWatcher_Changed);
-            m_ConfigWatcher.NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite;
+            m_ConfigWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite;
 
             m_InetModuleWatcher = new System.IO.FileSystemWatcher(m_strInetSrvModulePath, "*.*");
             m_InetModuleWatcher.IncludeSubdirectories = true;
@@ -820,7 +837,7 @@ namespace WebServerFarmWatchSvc
             m_InetModuleWatcher.Created += new System.IO.FileSystemEventHandler(InetModuleWatcher_Changed);
             m_InetModuleWatcher.Renamed += new System.IO.RenamedEventHandler(InetModuleWatcher_Changed);
             m_InetModuleWatcher.Deleted += new System.IO.FileSystemEventHandler(InetModuleWatcher_Changed);
-            m_InetModuleWatcher.NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite;
+            m_InetModuleWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite;
 
             m_MachineConfigWatcher = new System.IO.FileSystemWatcher(m_strMachineConfigFilePath, "machine.config");
             m_MachineConfigWatcher.IncludeSubdirectories = true;
@@ -828,7 +845,7 @@ namespace WebServerFarmWatchSvc
             m_MachineConfigWatcher.Created += new System.IO.FileSystemEventHandler(MachineConfigWatcher_Changed);
             m_MachineConfigWatcher.Renamed += new System.IO.RenamedEventHandler(MachineConfigWatcher_Changed);
             m_MachineConfigWatcher.Deleted += new System.IO.FileSystemEventHandler(MachineConfigWatcher_Changed);
-            m_MachineConfigWatcher.NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite;
+            m_MachineConfigWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite;
 
 
             m_GacWatcher = new System.IO.FileSystemWatcher(m_strGACPath, "*.dll");
@@ -848,10 +865,10 @@ namespace WebServerFarmWatchSvc
 
             if (m_RegKeyPathChangeArray.Count == 0)
             {
-                m_RegKeyPathArray.Add(@"Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
-                m_RegKeyPathArray.Add(@"Software\\Microsoft\\IIS Extensions");
-                m_RegKeyPathArray.Add(@"Software\\Microsoft\\Inetmgr");
-                m_RegKeyPathArray.Add(@"Software\\Microsoft\\Inetstp");
+                m_RegKeyPathArray.Add(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
+                m_RegKeyPathArray.Add(@"Software\Microsoft\IIS Extensions");
+                m_RegKeyPathArray.Add(@"Software\Microsoft\Inetmgr");
+                m_RegKeyPathArray.Add(@"Software\Microsoft\Inetstp");
             }
 
             if (Environment.MachineName.Equals(m_strServerName, StringComparison.OrdinalIgnoreCase))
@@ -999,7 +1016,7 @@ namespace WebServerFarmWatchSvc
             if (!e.FullPath.EndsWith(".config", StringComparison.OrdinalIgnoreCase) && !m_InetSrvModuleQueue.Contains(e.FullPath))
             {
                 m_InetSrvModuleQueue.Enqueue(e.FullPath);
-                LogInformation(e.FullPath + " queued to InetSrvModule queue but not to DB");
+                LogInformation("{0} queued to InetSrvModule queue but not to DB", e.FullPath);
             }
         }
         /// <summary>
@@ -1012,7 +1029,7 @@ namespace WebServerFarmWatchSvc
             if (!m_InetSrvConfigQueue.Contains(e.FullPath))
             {
                 m_InetSrvConfigQueue.Enqueue(e.FullPath);
-                LogInformation( e.FullPath + " queued to config queue but not to DB");
+                LogInformation("{0} queued to config queue but not to DB", e.FullPath);
             }
         }
 
@@ -1116,6 +1133,8 @@ namespace WebServerFarmWatchSvc
                 SendMessage(strStatusToSend, "ResponseMsg", GetConfigVal("RespQueue"));
 
                 // DB CHANGES
+                if (!m_bWatchDB)
+                    return;
                 sb = new StringBuilder();
                 xw = XmlWriter.Create(sb);
                 xw.WriteStartDocument();
@@ -1155,6 +1174,8 @@ namespace WebServerFarmWatchSvc
                         xw.WriteEndElement();
                     }
                 }
+                dr.Close();
+                SQLConn.Close();
                 xw.WriteEndElement();
                 xw.WriteEndDocument();
                 xw.Flush();

@@ -80,7 +80,7 @@ namespace WebServerFarmWatchSvc
             }
             catch( Exception e)
             {
-                this.LogInformation("Error trying to start. Stopping the service now..." + e);
+                this.LogInformation("Error trying to start. Stopping the service now...{0}", e);
                 watchService = new ServiceController(this.ServiceName);
                 watchService.Stop();
             }
@@ -96,13 +96,13 @@ namespace WebServerFarmWatchSvc
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(msgObj.ToString());
                 AddResponseToDB(xmlDoc);
-                RespRecvQueue.BeginReceive();
 
             }
             catch (Exception ex)
             {
                 LogInformation("Exception while registering for receive:{0}", ex.Message);
             }
+            RespRecvQueue.BeginReceive();
             
         }
 
@@ -155,12 +155,13 @@ namespace WebServerFarmWatchSvc
                 nParams.Add("@servername", strServerName);
                 nParams.Add("@xmlBlob", sWriter.ToString().Replace("'","''"));
                 LogInformation("Exec cmd to DB {0} {1} {2}", strType, strServerName, strCommandName);
-                ExecuteCommandsInDB("", strCommandName, nParams);
+                if (!ExecuteCommandsInDB("", strCommandName, nParams))
+                    LogInformation("Unable to add {0} {1} to DB", strType, strServerName);
                 
             }
             catch (Exception ex)
             {
-                LogInformation("Exception while trying to add to db before calling db " + ex);
+                LogInformation("Exception while trying to add to db before calling db {0}", ex);
             }
         }
 
@@ -201,13 +202,13 @@ namespace WebServerFarmWatchSvc
 
                 LogInformation("Received request: {0}", msgObj.ToString());
                 ProcessRequests(xmlDoc);
-                ReqRecvQueue.BeginReceive();
 
             }
             catch (Exception ex)
             {
-                LogInformation("Exception when re-registering for Receive" + ex.Message);
+                LogInformation("Exception when re-registering for Receive{0}", ex.Message);
             }
+            ReqRecvQueue.BeginReceive();
            
         }
 
@@ -284,8 +285,11 @@ namespace WebServerFarmWatchSvc
                 
                 ManualResetEvent[] queuedEvents = new ManualResetEvent[iQueued];
                 Array.Copy(doneEvents, queuedEvents, iQueued);
-                if (iQueued > 0)
-                    WaitHandle.WaitAll(queuedEvents);
+                foreach (ManualResetEvent doneEvent in queuedEvents)
+                {
+                    doneEvent.WaitOne();
+                    doneEvent.Close();
+                }
                 LogInformation("Finished processing all requests");
 
             }
@@ -326,7 +330,7 @@ namespace WebServerFarmWatchSvc
             SqlDataReader dataReader = null;
             try
             {
-                cmd.CommandTimeout = 300000;
+                cmd.CommandTimeout = 300; // seconds: 5 minutes
                 sqlConn.Open();
 
                 dataReader = cmd.ExecuteReader();
@@ -382,7 +386,7 @@ namespace WebServerFarmWatchSvc
             }
             try
             {
-                cmd.CommandTimeout = 300000;
+                cmd.CommandTimeout = 300; // seconds: 5 minutes
                 sqlConn.Open();
 
                 cmd.ExecuteNonQuery();
@@ -449,7 +453,7 @@ namespace WebServerFarmWatchSvc
             }
             catch (Exception ex)
             {
-                LogInformation("Exception in DoOperations:" + ex);
+                LogInformation("Exception in DoOperations:{0}", ex);
             }
             syncData.m_CompletionEvt.Set();
 
@@ -482,11 +486,15 @@ namespace WebServerFarmWatchSvc
                     ThreadPool.QueueUserWorkItem(new WaitCallback(GetSnapShot), syncDataObj);
                     LogInformation("Queued a thread with {0} {1}", strSvrName, strUID);
                 }
-                WaitHandle.WaitAll(doneEvents);
+                foreach (ManualResetEvent doneEvent in doneEvents)
+                {
+                    doneEvent.WaitOne();
+                    doneEvent.Close();
+                }
             }
             catch (Exception ex)
             {
-                LogInformation("Exception in Loading severs" + ex);
+                LogInformation("Exception in Loading severs{0}", ex);
             }
             LogInformation("All threads finished successfully");
 
@@ -529,7 +537,7 @@ namespace WebServerFarmWatchSvc
             }
             catch (Exception ex)
             {
-                LogInformation("Exception in getsnapshot:" + ex);
+                LogInformation("Exception in getsnapshot:{0}", ex);
             }
            
             syncData.m_CompletionEvt.Set();

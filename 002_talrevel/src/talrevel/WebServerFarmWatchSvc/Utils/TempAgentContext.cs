@@ -79,6 +79,9 @@ namespace WebServerFarmWatchSvc
                 string processId;
                 using (ManagementBaseObject managementObject = classObject.InvokeMethod("Create", methodParams, null))
                 {                
+                    // Win32_Process.Create returns 0 on success, else an error code and no ProcessId
+                    if (Convert.ToInt32(managementObject["ReturnValue"]) != 0)
+                        throw new InvalidOperationException(String.Format("Unable to start {0} on {1}: Win32_Process.Create returned {2}", createCommand, locationInfo.ComputerName, managementObject["ReturnValue"]));
                     processId = managementObject["ProcessId"].ToString();
                 } //End of using
 

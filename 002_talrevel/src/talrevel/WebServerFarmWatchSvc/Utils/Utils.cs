@@ -51,6 +51,8 @@ namespace WebServerFarmWatchSvc
     interface IAssemblyCache
     {
         [PreserveSig]
+        int UninstallAssembly(int flags, [MarshalAs(UnmanagedType.LPWStr)] string assemblyName, IntPtr pvReserved, out AssemblyCacheUninstallDisposition disposition);
+        [PreserveSig]
         int QueryAssemblyInfo(int flags, [MarshalAs(UnmanagedType.LPWStr)] string assemblyName, ref AssemblyInfo assemblyInfo);
         [PreserveSig]
         int Reserved(int flags, IntPtr pvReserved, out object ppAsmItem, [MarshalAs(UnmanagedType.LPWStr)] string assemblyName);
@@ -131,6 +133,8 @@ namespace WebServerFarmWatchSvc
             {
                 Marshal.ThrowExceptionForHR(hr);
             }
+            // no assembly matches: fusion returns S_FALSE and no enumerator
+            done = (m_AssemblyEnum == null);
         }
 
         public string GetNextAssembly()
