@@ -1,6 +1,6 @@
 // Stand-in for SQL Server, which does not run on Linux: a TDS listener that the framework's
 // System.Data.SqlClient talks to unchanged. It hands every statement and procedure call to PostgreSQL
-// (through Npgsql), where the service's schema lives (002_talrevel/db/schema.sql): SQL logins log in to
+// (through Npgsql), where the service's schema lives (WebServerFarmWatchSvc/db/schema.sql): SQL logins log in to
 // PostgreSQL as themselves, Integrated Security logins are accepted and run as SQLSTANDIN_USER; a login's
 // database is the PostgreSQL database of that name. Listens on TCP 1433 of the addresses this machine's
 // name resolves to (and loopback), and answers the named instance SQLEXPRESS on UDP 1434 (SSRP).

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the SQL Server stand-in: Debian's PostgreSQL, the service's database (wsfw, with
-# 002_talrevel/db/schema.sql) and "master" (with sys.databases), a Kerberos realm on this machine (Debian's
+# WebServerFarmWatchSvc/db/schema.sql) and "master" (with sys.databases), a Kerberos realm on this machine (Debian's
 # krb5-kdc) with this user's ticket, which Integrated Security=True logins need, and the TDS listener.
 # Installs nothing: .ci/run and the README install postgresql, krb5-kdc, krb5-user and the .NET SDK.
 # Stop: stubs/SqlServer/stop.sh
@@ -16,7 +16,7 @@ for db in master wsfw; do
 done
 export PGPASSWORD=wsfw PGOPTIONS="-c client_min_messages=warning"
 command psql -v ON_ERROR_STOP=1 -q -o /dev/null -h localhost -U wsfw -d master -c "create schema if not exists sys; create or replace view sys.databases as select datname::text as name from pg_database where not datistemplate"
-command psql -v ON_ERROR_STOP=1 -q -o /dev/null -h localhost -U wsfw -d wsfw -f "$here/../../002_talrevel/db/schema.sql"
+command psql -v ON_ERROR_STOP=1 -q -o /dev/null -h localhost -U wsfw -d wsfw -f "$here/../../WebServerFarmWatchSvc/db/schema.sql"
 # Kerberos: realm WSFW.LOCAL, its KDC on this machine, the SQL Server service principals of this machine's names
 host=$(hostname)
 [ -f /etc/krb5.conf.orig ] || cp /etc/krb5.conf /etc/krb5.conf.orig 2>/dev/null || true

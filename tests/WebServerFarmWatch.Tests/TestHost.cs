@@ -21,8 +21,8 @@ namespace WebServerFarmWatch.Tests
         public static readonly string Machine = Environment.MachineName;
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-        public static readonly string AgentExe = Path.Combine(Root, "001_C/bin", Configuration, "net48/RemNotification.exe");
-        public static readonly string ServiceExe = Path.Combine(Root, "002_talrevel/bin", Configuration, "net48/WebServerFarmWatchSvc.exe");
+        public static readonly string AgentExe = Path.Combine(Root, "RemNotification/bin", Configuration, "net48/RemNotification.exe");
+        public static readonly string ServiceExe = Path.Combine(Root, "WebServerFarmWatchSvc/bin", Configuration, "net48/WebServerFarmWatchSvc.exe");
         // one queue root and one registry store for the whole run; the programs get them through their environment
         public static readonly string QueueRoot = NewFolder("msmq");
         public static readonly string RegistryRoot = NewFolder("registry");
