@@ -157,17 +157,17 @@ namespace RemNotification
                 xmlDoc.Load(Environment.CurrentDirectory + Path.DirectorySeparatorChar + "regKeyManifest.xml");
 
                 XmlNodeList xmlNodes = xmlDoc.SelectNodes("//regKey[@path]");
-                string szHive;
+                string strKeyPath;
                 foreach (XmlNode xn in xmlNodes)
                 {
  
                               
-                    szHive = (xn.Attributes["path"] == null) ? "" : xn.Attributes["path"].Value.Replace("HKLM\\", "");
-                    if (szHive.Length > 0)
+                    strKeyPath = (xn.Attributes["path"] == null) ? "" : xn.Attributes["path"].Value.Replace("HKLM\\", "");
+                    if (strKeyPath.Length > 0)
                     {
-                        if (!m_RegKeyPathArray.Contains(szHive))
+                        if (!m_RegKeyPathArray.Contains(strKeyPath))
                         {
-                            m_RegKeyPathArray.Add(szHive);
+                            m_RegKeyPathArray.Add(strKeyPath);
                             
                         }
                     }
@@ -234,7 +234,7 @@ namespace RemNotification
 
         private void ProcessRequests(XmlDocument xmlDoc)
         {
-            string strPath="";
+            string strResponse="";
             
             try
             {
@@ -276,7 +276,7 @@ namespace RemNotification
                     writer.Flush();
                     writer.Close();
 
-                    strPath = sb.ToString();
+                    strResponse = sb.ToString();
                   
                 }
                 #endregion
@@ -322,7 +322,7 @@ namespace RemNotification
                     writer.Flush();
                     writer.Close();
 
-                    strPath = sb.ToString();
+                    strResponse = sb.ToString();
 
 
                 }
@@ -370,7 +370,7 @@ namespace RemNotification
                     writer.Flush();
                     writer.Close();
 
-                    strPath = sb.ToString();
+                    strResponse = sb.ToString();
 
 
                 }
@@ -422,7 +422,7 @@ namespace RemNotification
                     writer.Flush();
                     writer.Close();
 
-                    strPath = sb.ToString();
+                    strResponse = sb.ToString();
                   
 
                 }
@@ -481,7 +481,7 @@ namespace RemNotification
                     writer.Close();
 
 
-                    strPath = sb.ToString();
+                    strResponse = sb.ToString();
 
 
                 }
@@ -545,7 +545,7 @@ namespace RemNotification
                     writer.Flush();
                     writer.Close();
 
-                    strPath = bChangeReported ? sb.ToString() :"";
+                    strResponse = bChangeReported ? sb.ToString() :"";
                     
                 }
                 #endregion
@@ -556,12 +556,12 @@ namespace RemNotification
 
             }
 
-            if (strPath.Length > 0)
+            if (strResponse.Length > 0)
             {
                 try
                 {
                     LogInformation("Sending  message to {0}", _outgoingRespMsgQueue);
-                    SendMessage(strPath, RESPMSG, _outgoingRespMsgQueue);
+                    SendMessage(strResponse, RESPMSG, _outgoingRespMsgQueue);
 
 
                 }
@@ -610,11 +610,11 @@ namespace RemNotification
                 //check if MSMQ is installed
 
 
-                string msmqPath = System.Diagnostics.FileVersionInfo.GetVersionInfo(
+                string msmqVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(
                     
                     new System.Management.ManagementObject("Win32_Service.Name=\"MSMQ\"").Properties["PathName"].Value.ToString()).ProductVersion;
 
-                if (msmqPath.Length == 0)
+                if (msmqVersion.Length == 0)
                     throw new InvalidOperationException("MSMQ not installed");
 
             }
