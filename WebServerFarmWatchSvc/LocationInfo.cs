@@ -16,7 +16,7 @@ namespace WebServerFarmWatchSvc
 		private string _password;
 		private string _agentUrl;
 		private bool _tempAgent;
-		private string _inRegMsgQ;
+		private string _inReqMsgQ;
 		private string _outLogMsgQ;
 		private string _outRespMsgQ;
 
@@ -99,11 +99,11 @@ namespace WebServerFarmWatchSvc
 		{
 			get 
 			{
-				return _inRegMsgQ;
+				return _inReqMsgQ;
 			}
 			set 
 			{
-				_inRegMsgQ = value;
+				_inReqMsgQ = value;
 			}
 		}
 

@@ -263,20 +263,20 @@ namespace WebServerFarmWatchSvc
                             syncData.bGetGAC = true;
                     }
                    
-                    WebServerWatcher objWebServerWatcher1, objWebServerWatcher2;
-                    objWebServerWatcher1 = (WebServerWatcher)m_WSTable[syncData.m_strSrcServerName];
-                    objWebServerWatcher2 = (WebServerWatcher)m_WSTable[syncData.m_strDestServerName];
+                    WebServerWatcher objSrcWebServerWatcher, objDestWebServerWatcher;
+                    objSrcWebServerWatcher = (WebServerWatcher)m_WSTable[syncData.m_strSrcServerName];
+                    objDestWebServerWatcher = (WebServerWatcher)m_WSTable[syncData.m_strDestServerName];
 
 
-                    if (objWebServerWatcher1 == null)
+                    if (objSrcWebServerWatcher == null)
                     {
                         LogInformation("The specified servername {0} is not valid.", syncData.m_strSrcServerName);
                         continue;
                     }
-                    syncData.m_strSrcUserName = objWebServerWatcher1.m_strUserName;
-                    syncData.m_strSrcPassword = objWebServerWatcher1.m_strPassword;
-                    syncData.m_strDestUserName = (objWebServerWatcher2 != null ) ? objWebServerWatcher2.m_strUserName : "";
-                    syncData.m_strDestPassword = (objWebServerWatcher2 != null) ?  objWebServerWatcher2.m_strPassword : "";
+                    syncData.m_strSrcUserName = objSrcWebServerWatcher.m_strUserName;
+                    syncData.m_strSrcPassword = objSrcWebServerWatcher.m_strPassword;
+                    syncData.m_strDestUserName = (objDestWebServerWatcher != null ) ? objDestWebServerWatcher.m_strUserName : "";
+                    syncData.m_strDestPassword = (objDestWebServerWatcher != null) ?  objDestWebServerWatcher.m_strPassword : "";
                     doneEvents[iQueued] = new ManualResetEvent(false);
                     syncData.m_CompletionEvt = doneEvents[iQueued++];
                     ThreadPool.QueueUserWorkItem(new WaitCallback(DoOperations), syncData);
