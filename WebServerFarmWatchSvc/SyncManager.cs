@@ -45,8 +45,7 @@ namespace WebServerFarmWatchSvc
 		{
 			try
 			{
-				string strLogMsg = "";
-				strLogMsg = string.Format(strToLog, args);
+				string strLogMsg = string.Format(strToLog, args);
 				strLogMsg = string.Format("{0}:SyncManager:- {1}",DateTime.Now,strLogMsg);
 				Console.WriteLine(strLogMsg);
 				SendMessage(strLogMsg,"LogInformation");
@@ -134,7 +133,7 @@ namespace WebServerFarmWatchSvc
 
 				try
 				{
-					using (DeploymentObject srcDest = DeploymentManager.CreateObject(strSrcProvider, strSrcPath, srcBaseOptions))
+					using (DeploymentObject sourceObject = DeploymentManager.CreateObject(strSrcProvider, strSrcPath, srcBaseOptions))
 					{
 
 						try
@@ -184,11 +183,11 @@ namespace WebServerFarmWatchSvc
 							destBaseOptions.IncludeAcls = bIncludeAcls;
 							if (strDestProvider.Length > 0)
 							{
-								srcDest.SyncTo(strDestProvider, strDestPath, destBaseOptions, syncOptions);
+								sourceObject.SyncTo(strDestProvider, strDestPath, destBaseOptions, syncOptions);
 							}
 							else
 							{
-								srcDest.SyncTo(destBaseOptions, syncOptions);
+								sourceObject.SyncTo(destBaseOptions, syncOptions);
 							}
 
 							_outputXmlWriter.Flush();
@@ -236,10 +235,7 @@ namespace WebServerFarmWatchSvc
 
 		private void WriteEvent(DeploymentTraceEventArgs e)
 		{
-			TraceLevel eventLevel = e.EventLevel;
-			string eventMessage = e.Message;
-
-			LogInformation("{0}", eventMessage);
+			LogInformation("{0}", e.Message);
 		}
 
 		private string DumpProvider(string strProvider, string strPath, string strComputername, string strUserName, string strPassword,string strOutXmlFilePath) 
@@ -330,8 +326,6 @@ namespace WebServerFarmWatchSvc
         //The overload to write out to a file
 		public bool  GetDataFromDB(string strQuery, string strSproc, NameValueCollection nvcParams, string strOutXmlPath)
 		{
-			ArrayList altoreturn = new ArrayList();
-
 			bool bSuccess = false;
 
 			//db connection string
@@ -514,11 +508,11 @@ namespace WebServerFarmWatchSvc
 
 			}
 
-			string archPath = GetSystemValue(sData.m_strSrcServerName, sData.m_strSrcUserName, sData.m_strSrcPassword, "processorArchitecture");
-			archPath = (String.Compare(archPath,"x86",true) == 0) ? "32" : "64";
+			string archName = GetSystemValue(sData.m_strSrcServerName, sData.m_strSrcUserName, sData.m_strSrcPassword, "processorArchitecture");
+			archName = (String.Compare(archName,"x86",true) == 0) ? "32" : "64";
 			if (sData.bGetRootWebConfig == true)
 			{
-				changeXml = CallMsDeployAPI("archiveDir",dumpPath + "\\rootWebConfigArchiveDir","rootwebconfig"+archPath,"",new ArrayList(), sData, true, true);
+				changeXml = CallMsDeployAPI("archiveDir",dumpPath + "\\rootWebConfigArchiveDir","rootwebconfig"+archName,"",new ArrayList(), sData, true, true);
 				if (changeXml.Length > 0)
 				{
 					NameValueCollection nvc = new NameValueCollection();
@@ -532,7 +526,7 @@ namespace WebServerFarmWatchSvc
 
 			if (sData.bGetMachineConfig == true)
 			{
-				changeXml = CallMsDeployAPI("archiveDir",dumpPath + "\\machineConfigArchiveDir","machineconfig"+archPath,"",new ArrayList(), sData, true, true);
+				changeXml = CallMsDeployAPI("archiveDir",dumpPath + "\\machineConfigArchiveDir","machineconfig"+archName,"",new ArrayList(), sData, true, true);
 				if (changeXml.Length > 0)
 				{
 					NameValueCollection nvc = new NameValueCollection();
@@ -574,9 +568,9 @@ namespace WebServerFarmWatchSvc
 		public string ArrayListToXml(ArrayList newonSrc, ArrayList newonDest, string strCompareType)
 		{
 			//<output type="contentcompare"><object path="..\..\root" message="ONLY_ON_DEST"/></output>
-			StringBuilder mystr = new StringBuilder();
+			StringBuilder sb = new StringBuilder();
 			
-			XmlWriter xmlWriter = XmlWriter.Create(mystr);
+			XmlWriter xmlWriter = XmlWriter.Create(sb);
 			xmlWriter.WriteStartDocument();
 			xmlWriter.WriteStartElement("output");
 			xmlWriter.WriteStartAttribute("type");
@@ -610,8 +604,7 @@ namespace WebServerFarmWatchSvc
 			xmlWriter.WriteEndDocument();
 			xmlWriter.Flush();
 			xmlWriter.Close();
-			string strRetVal = mystr.ToString();
-			return strRetVal;
+			return sb.ToString();
 			
 		}
 
