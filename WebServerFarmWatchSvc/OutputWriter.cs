@@ -102,7 +102,7 @@ namespace WebServerFarmWatchSvc
                     outputWriter.WriteAttributeString(attr.Name, attrValue);
                 }
                 // set MSDeploy.KeyAttribute if verbose and !-listRaw
-                if ((int)verboseLevel >= (int)TraceLevel.Verbose)
+                if (verboseLevel >= TraceLevel.Verbose)
                 {
                     if (depObj.KeyAttribute != null)
                     {
@@ -129,7 +129,7 @@ namespace WebServerFarmWatchSvc
             Debug.Assert(deployObject != null);
             StringBuilder sb = new StringBuilder();
             sb.Append(deployObject.AbsolutePath);
-            if ((int)verbosity >= (int)TraceLevel.Verbose)
+            if (verbosity >= TraceLevel.Verbose)
             {
                 sb.AppendFormat(" (name={0})", deployObject.Name);
                 if (deployObject.KeyAttribute != null)

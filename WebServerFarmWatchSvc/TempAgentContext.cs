@@ -111,7 +111,7 @@ namespace WebServerFarmWatchSvc
 
             try
             {
-                DirectoryInfo info = Directory.CreateDirectory(RemoteDestShare, directorySecurity);
+                Directory.CreateDirectory(RemoteDestShare, directorySecurity);
 
                 // to be safe set this to true
                 _remoteDestShareNeedsToBeCleanedUp = true;
@@ -195,7 +195,6 @@ namespace WebServerFarmWatchSvc
             // very well. So swallow errors and return ""
             Debug.Assert(manScope != null);
             Debug.Assert(!String.IsNullOrEmpty(computerName));
-            Exception exp = null;
 
             try
             {
@@ -214,9 +213,8 @@ namespace WebServerFarmWatchSvc
                     }
                 }
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                exp = exception;
             }
 
             return "";

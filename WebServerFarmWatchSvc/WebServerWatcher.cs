@@ -646,7 +646,6 @@ namespace WebServerFarmWatchSvc
                 this.LogInformation("In SendRemoteCmd");
                 string strReqQueuePath = string.Format(@"FormatName:Direct=OS:{0}\private$\{1}", m_strServerName, GetConfigVal("ReqQueue"));
                 MessageQueue mqReqQueue = new MessageQueue(strReqQueuePath);
-                mqReqQueue.Formatter = new System.Messaging.ActiveXMessageFormatter();
                 mqReqQueue.Formatter = new ActiveXMessageFormatter();
                 string strReqMsg = string.Format(@"<RequestMessage operationType=""{0}"" path=""{1}"" />",
                     stroperationType, strPath);
@@ -1147,9 +1146,8 @@ namespace WebServerFarmWatchSvc
                 xw.WriteValue(Environment.MachineName);
                 xw.WriteEndAttribute();
 
-                string strMachine = System.Environment.MachineName;
                 string strSQLConn = string.Format("Data Source={0};Initial Catalog=master;Integrated Security=True",
-                    strMachine);
+                    Environment.MachineName);
 
                 this.LogInformation("DB Server is " + strSQLConn);
 
