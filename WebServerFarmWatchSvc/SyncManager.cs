@@ -96,7 +96,7 @@ namespace WebServerFarmWatchSvc
 
 			ArrayList alist = new ArrayList();
 			alist.Add("ContentExtension");
-			alist.Add("ApppoolExtension");
+			alist.Add("AppPoolExtension");
 
 			CallMsDeployAPI("apphostconfig", "","archiveDir", outputDirPath+"\\apphostconfigArchiveDir",alist,sData, false, false);
 			CallMsDeployAPI("apppoolconfig", "", "archiveDir", outputDirPath+"\\apppoolconfigArchiveDir",new ArrayList(), sData, false, false);
@@ -460,7 +460,7 @@ namespace WebServerFarmWatchSvc
 			{
 				ArrayList excludeLinkList = new ArrayList();
                 excludeLinkList.Add("ContentExtension");
-                excludeLinkList.Add("ApppoolExtension");
+                excludeLinkList.Add("AppPoolExtension");
 				changeXml = CallMsDeployAPI("archiveDir",dumpPath + "\\apphostconfigArchiveDir","apphostconfig","",excludeLinkList,sData, true, true);
 				if (changeXml.Length > 0)
 				{
@@ -703,7 +703,7 @@ namespace WebServerFarmWatchSvc
 			//config compare
 			ArrayList excludeLinkList = new ArrayList();
 			excludeLinkList.Add("ContentExtension");
-			excludeLinkList.Add("ApppoolExtension");
+			excludeLinkList.Add("AppPoolExtension");
 			modXml = CallMsDeployAPI("apphostconfig", "", "apphostconfig", "", excludeLinkList, sData, true, true);
 			if (modXml.Length > 0)
 			{

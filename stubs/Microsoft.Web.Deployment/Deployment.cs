@@ -138,7 +138,7 @@ namespace Microsoft.Web.Deployment
     {
         public DeploymentBaseOptions()
         {
-            LinkExtensions = new List<DeploymentLinkExtension> { new DeploymentLinkExtension("ContentExtension"), new DeploymentLinkExtension("ApppoolExtension") };
+            LinkExtensions = new List<DeploymentLinkExtension> { new DeploymentLinkExtension("ContentExtension"), new DeploymentLinkExtension("AppPoolExtension") };
         }
 
         public string ComputerName { get; set; }
